@@ -531,7 +531,7 @@ namespace IlInterpreter.Interpreter
             }
 
             // 새 슬롯 할당 (재사용 없음)
-            private static int AllocSlot(ref int frameSize, List<SType> slotTypes, List<HostBinding.StructLayout> slotStructs, SType t, HostBinding.StructLayout lay)
+            private static int AllocSlot(ref int frameSize, List<SType> slotTypes, List<HostBinding.StructLayout> slotStructs, SType t, HostBinding.StructLayout lay = null)
             {
                 // Slots are never reused: each call takes fresh slots at the end of the frame and
                 // appends to slotTypes and slotStructs together, so both grow with frameSize. A
