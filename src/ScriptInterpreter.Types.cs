@@ -203,12 +203,14 @@ namespace IlInterpreter.Interpreter
         public readonly List<int> Tokens = new();
         public readonly List<uint> IrList = new();
         public uint[] Ir;
+        private PEReader _pe;
         private MetadataReader _md;
 
         public static ParsedAssembly Read(string path)
         {
             var asm = new ParsedAssembly();
-            using var pe = new PEReader(File.OpenRead(path));
+            // The reader stays open with the assembly, since the metadata reader reads from it.
+            var pe = asm._pe = new PEReader(ImmutableArray.Create(File.ReadAllBytes(path)));
             var md = asm._md = pe.GetMetadataReader();
             foreach (var th in md.TypeDefinitions)
             {
