@@ -133,7 +133,7 @@ namespace IlInterpreter.Interpreter
                         case ILOpCode.Ldc_i4_m1: case ILOpCode.Ldc_i4_0: case ILOpCode.Ldc_i4_1: case ILOpCode.Ldc_i4_2:
                         case ILOpCode.Ldc_i4_3: case ILOpCode.Ldc_i4_4: case ILOpCode.Ldc_i4_5: case ILOpCode.Ldc_i4_6:
                         case ILOpCode.Ldc_i4_7: case ILOpCode.Ldc_i4_8:
-                            PushConst(ir, irToIl, S, ref st.sp, ref st.frameSize, slotTypes, slotStructs, op - ILOpCode.Ldc_i4_0, SType.I4, Op.ldc, at);
+                            PushConst(ir, irToIl, S, ref st.sp, ref st.frameSize, slotTypes, slotStructs, (int)op - (int)ILOpCode.Ldc_i4_0, SType.I4, Op.ldc, at);
                             break;
                         case ILOpCode.Ldc_i4_s:
                             PushConst(ir, irToIl, S, ref st.sp, ref st.frameSize, slotTypes, slotStructs, (sbyte)il[ip++], SType.I4, Op.ldc, at);
@@ -505,6 +505,8 @@ namespace IlInterpreter.Interpreter
                 var mb = he.ResolvedMethod;
                 int n = he.Binding.ParamCount;
                 var ctorLay = he.ReceiverStruct;
+                // A base constructor called on a script object's 'this' has nothing to set up.
+                if (mb is ConstructorInfo && !isNew && !mb.DeclaringType.IsValueType) { st.sp -= n + 1; return; }
                 if (mb is ConstructorInfo)
                 {
                     // call .ctor on an address constructs into the addressed slot.

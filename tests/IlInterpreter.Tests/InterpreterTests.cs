@@ -1,0 +1,86 @@
+using System;
+using IlInterpreter.Interpreter;
+using Xunit;
+
+public class InterpreterTests : IDisposable
+{
+    private readonly ScriptInterpreter _interp = new ScriptInterpreter();
+
+    public InterpreterTests() => _interp.Load(typeof(Scripts).Assembly.Location);
+
+    public void Dispose() => _interp.Dispose();
+
+    [Fact]
+    public void LoadListsMethodsAndInvokeBeforeLoadFails()
+    {
+        Assert.Contains("Scripts.Fib", _interp.Methods);
+        Assert.Contains("Point.Move", _interp.Methods);
+        using var fresh = new ScriptInterpreter();
+        var e = Assert.Throws<ScriptRuntimeException>(() => fresh.Invoke("Scripts.Fib", 3));
+        Assert.Equal("No script loaded — call Load() first", e.Message);
+    }
+
+    [Fact]
+    public void ScriptsGiveTheNativeResults()
+    {
+        Assert.Equal(Scripts.SumTo(100), _interp.Invoke("Scripts.SumTo", 100));
+        foreach (int x in new[] { -3, 0, 4 }) Assert.Equal(Scripts.Classify(x), _interp.Invoke("Scripts.Classify", x));
+        Assert.Equal(Scripts.Fib(15), _interp.Invoke("Scripts.Fib", 15));
+        Assert.Equal(Scripts.Mix(123456789012L, 77), _interp.Invoke("Scripts.Mix", 123456789012L, 77));
+        Assert.Equal(Scripts.Poly(1.25, 3.5f), _interp.Invoke("Scripts.Poly", 1.25, 3.5f));
+        for (int k = -1; k < 4; k++) Assert.Equal(Scripts.Switch(k), _interp.Invoke("Scripts.Switch", k));
+        Assert.Equal(Scripts.Args(3, 4), _interp.Invoke("Scripts.Args", 3, 4));
+        Assert.Equal(Scripts.Arrays(6), _interp.Invoke("Scripts.Arrays", 6));
+        Assert.Equal(Scripts.Vectors(1.5f), _interp.Invoke("Scripts.Vectors", 1.5f));
+    }
+
+    [Fact]
+    public void ScriptObjectsKeepTheirFields()
+    {
+        // Point.Created is static: the interpreter's copy starts from the script's own initial value.
+        Assert.Equal(7 * 100 + 2 - 3 + 1, _interp.Invoke("Scripts.Objects", 4));
+        Assert.Equal(8, _interp.Invoke("Tally.Add", 3));
+        Assert.Equal(10, _interp.InvokeTyped("Tally.Add", 2));
+        var copy = _interp.CloneInstance();
+        Assert.Equal(11, _interp.InvokeTyped("Tally.Add", 1));
+        Assert.Equal(10, _interp.InvokeReceiver("Tally.Get", copy));
+    }
+
+    [Fact]
+    public void TypedEntryPointsWriteArguments()
+    {
+        Assert.Equal(Scripts.Args(5, 6), _interp.InvokeTyped("Scripts.Args", 5, 6));
+        Assert.Equal(Scripts.Mix(9L, 2), _interp.InvokeTyped("Scripts.Mix", 9L, 2));
+        Assert.Equal(Scripts.SumTo(10), _interp.InvokeTyped("Scripts.SumTo", 10));
+    }
+
+    [Fact]
+    public void EndlessLoopStopsAtTheStepLimit()
+    {
+        _interp.StepLimit = 10_000;
+        var e = Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Loop"));
+        Assert.Contains("Step limit", e.Message);
+        Assert.Equal(55, _interp.Invoke("Scripts.SumTo", 10));
+    }
+
+    [Fact]
+    public void UnboundedRecursionRaisesScriptRuntimeException()
+    {
+        Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Recurse", 0));
+        Assert.Equal(Scripts.Fib(10), _interp.Invoke("Scripts.Fib", 10));
+    }
+
+    [Fact]
+    public void HostRefAndOutArgumentsWriteBackToLocalFieldAndElement()
+    {
+        Assert.Equal(Scripts.RefWriteBack(), _interp.Invoke("Scripts.RefWriteBack"));
+        Assert.Equal(2 * 1000 + 150 + 40 + 3, _interp.Invoke("Scripts.RefWriteBack"));
+    }
+
+    [Fact]
+    public void UnknownMethodAndBadArgumentCountAreReported()
+    {
+        Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Nope"));
+        Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Fib"));
+    }
+}
