@@ -308,7 +308,7 @@ namespace IlInterpreter.Interpreter
                                     EmitScriptCall(ir, irToIl, ref st, callee, at);
                                     S[st.sp++] = (o, SType.O);
                                 }
-                                else EmitScriptCall(ir, irToIl, ref st, callee, at);
+                                else EmitScriptCall(ir, irToIl, ref st, callee, at, op == ILOpCode.Callvirt && callee.IsVirtual);
                                 break;
                             }
                             EmitHostCall(ir, irToIl, ref st, asm, tok, op == ILOpCode.Newobj, at);
@@ -344,7 +344,14 @@ namespace IlInterpreter.Interpreter
                         case ILOpCode.Ldelem_i4: case ILOpCode.Ldelem_u4: case ILOpCode.Ldelem_i8: case ILOpCode.Ldelem_i:
                         case ILOpCode.Ldelem_r4: case ILOpCode.Ldelem_r8: case ILOpCode.Ldelem_ref: case ILOpCode.Ldelem: {
                             Type et = null;
-                            if (op == ILOpCode.Ldelem) { et = asm.TypeOfToken(BitConverter.ToInt32(il, ip)); ip += 4; }
+                            bool scStruct = false;
+                            if (op == ILOpCode.Ldelem)
+                            {
+                                int tok = BitConverter.ToInt32(il, ip);
+                                et = asm.TypeOfToken(tok);
+                                scStruct = asm.TypesByToken.TryGetValue(tok, out var sct) && sct.IsValueType;
+                                ip += 4;
+                            }
                             var (ix, _) = S[--st.sp];
                             var (arr, _) = S[--st.sp];
                             SType k;
@@ -355,6 +362,8 @@ namespace IlInterpreter.Interpreter
                                       ILOpCode.Ldelem_r8 => SType.R8, ILOpCode.Ldelem_ref => SType.O, _ => SType.I4,
                                   });
                             Emit4(ir, irToIl, k == SType.O ? Op.ldelem_o : Op.ldelem, d, arr, ix, at);
+                            // A script struct element is read as a copy.
+                            if (scStruct) Emit3(ir, irToIl, Op.clone_sc, d, d, at);
                             S[st.sp++] = (d, k);
                             break;
                         }
@@ -370,7 +379,8 @@ namespace IlInterpreter.Interpreter
                         case ILOpCode.Ldelema: {
                             // Element address: tag -3 with the array and index slots, for ref
                             // arguments and struct members of the element.
-                            var lay = HostBinding.StructLayout.Of(asm.TypeOfToken(BitConverter.ToInt32(il, ip)));
+                            int tok = BitConverter.ToInt32(il, ip);
+                            var lay = HostBinding.StructLayout.Of(asm.TypeOfToken(tok));
                             ip += 4;
                             var (ix, _) = S[--st.sp];
                             var (arr, _) = S[--st.sp];
@@ -379,6 +389,8 @@ namespace IlInterpreter.Interpreter
                             st.addrFldObjBySlot[rd] = arr;
                             st.addrFldTokBySlot[rd] = ix;
                             st.addrElemLayoutBySlot[rd] = lay;
+                            // A script struct element's instance is its own address.
+                            if (asm.TypesByToken.TryGetValue(tok, out var sct) && sct.IsValueType) Emit4(ir, irToIl, Op.ldelem_o, rd, arr, ix, at);
                             S[st.sp++] = (rd, SType.O);
                             break;
                         }
@@ -408,6 +420,14 @@ namespace IlInterpreter.Interpreter
                             ip += 4;
                             var (a, _) = S[--st.sp];
                             int tag = st.addrTagBySlot[a];
+                            if (tag is -1 or -3 && asm.TypesByToken.TryGetValue(tok, out var fsct) && fsct.IsValueType)
+                            {
+                                // A script struct field or element is replaced by a fresh instance.
+                                Emit3(ir, irToIl, Op.newsc, a, fsct.Index, at);
+                                if (tag == -1) Emit4(ir, irToIl, Op.stfld_sc_o, st.addrFldObjBySlot[a], st.addrFldOffBySlot[a], a, at);
+                                else Emit4(ir, irToIl, Op.stelem, st.addrFldObjBySlot[a], st.addrFldTokBySlot[a], a, at);
+                                break;
+                            }
                             if (tag < 0) throw Unsupported(op, at, m);
                             // A script struct gets a fresh instance; a host value is zeroed in place.
                             if (asm.TypesByToken.TryGetValue(tok, out var sct)) Emit3(ir, irToIl, Op.newsc, tag, sct.Index, at);
@@ -473,16 +493,17 @@ namespace IlInterpreter.Interpreter
             /// <summary>
             /// Script-to-script call: call, result slot or -1, method index, n, then the n argument
             /// slots ('this' first). An address argument passes the slot it addresses, so a struct
-            /// method works on the local's own instance.
+            /// method works on the local's own instance. A virtual call (callvirt) runs the override
+            /// of the receiver's script type.
             /// </summary>
-            private static void EmitScriptCall(List<uint> ir, List<int> irToIl, ref LowerState st, ParsedMethod callee, int at)
+            private static void EmitScriptCall(List<uint> ir, List<int> irToIl, ref LowerState st, ParsedMethod callee, int at, bool isVirtual = false)
             {
                 int n = callee.ArgCount, argBase = st.sp - n;
                 if (callee.Name == ".ctor" && callee.Type.IsValueType && st.addrTagBySlot[st.evalStack[argBase].slot] >= 0)
                     Emit3(ir, irToIl, Op.newsc, st.addrTagBySlot[st.evalStack[argBase].slot], callee.Type.Index, at);
                 SType k = SType.O;
                 int d = callee.IsVoid ? -1 : NewSlot(ref st.frameSize, st.slotTypes, st.slotStructs, callee.ReturnType, out k);
-                Emit4(ir, irToIl, Op.call, d, callee.Index, n, at);
+                Emit4(ir, irToIl, isVirtual ? Op.callvirt : Op.call, d, callee.Index, n, at);
                 for (int q = 0; q < n; q++)
                 {
                     int s = st.evalStack[argBase + q].slot, tag = st.addrTagBySlot[s];
@@ -579,6 +600,8 @@ namespace IlInterpreter.Interpreter
                     st.addrByteOffBySlot[rd] = 0;
                     st.addrFldOffBySlot[rd] = off;
                     st.addrElemLayoutBySlot[rd] = lay;
+                    // A script struct's instance is its own address: members read and write it in place.
+                    if (type.FieldStructs[field] != null) Emit4(ir, irToIl, Op.ldfld_sc_o, rd, obj, off, at);
                     S[st.sp++] = (rd, SType.O);
                 }
                 else if (val >= 0)
@@ -593,6 +616,8 @@ namespace IlInterpreter.Interpreter
                         SType.O => Op.ldfld_sc_o, SType.I8 or SType.R8 => Op.ldfld_sc_r8, SType.Vt => Op.ldfld_sc_vt,
                         SType.R4 => Op.ldfld_sc_r4, _ => Op.ldfld_sc_i4,
                     }, d, obj, off, at);
+                    // A script struct is read as a copy.
+                    if (type.FieldStructs[field] != null) Emit3(ir, irToIl, Op.clone_sc, d, d, at);
                     S[st.sp++] = (d, k);
                 }
             }

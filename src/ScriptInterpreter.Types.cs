@@ -32,7 +32,7 @@ namespace IlInterpreter.Interpreter
         ceq_i4, cgt_i4, clt_i4, cgt_un_i4, clt_un_i4, ceq_i8, cgt_i8, clt_i8, cgt_un_i8, clt_un_i8,
         ceq_r4, cgt_r4, clt_r4, cgt_un_r4, clt_un_r4, ceq_r4_nn, cgt_r4_nn, clt_r4_nn,
         ceq_r8, cgt_r8, clt_r8, cgt_un_r8, clt_un_r8, ceq_o, cgt_un_o,
-        conv, br, brtrue, brfalse, brtrue_o, brfalse_o, @switch, call, ret, call_host, call_host_byref,
+        conv, br, brtrue, brfalse, brtrue_o, brfalse_o, @switch, call, callvirt, ret, call_host, call_host_byref,
         ldfld_sc_i4, ldfld_sc_r4, ldfld_sc_r8, ldfld_sc_vt, ldfld_sc_o, stfld_sc_i4, stfld_sc_r8, stfld_sc_vt, stfld_sc_o,
         ldflda_unknown_i4, ldflda_unknown_r4, ldflda_unknown_r8, ldfld_vt_vt, stfld_vt_vt, stfld_vt_r4, stfld_vt_i4,
         newarr, ldlen, ldelem, ldelem_o, stelem,
@@ -128,14 +128,22 @@ namespace IlInterpreter.Interpreter
     }
 
     /// <summary>A class or struct defined by the script, with its field layout: numeric fields
-    /// by byte offset in <see cref="ScriptInstance.Num"/>, object fields by index in Refs.</summary>
+    /// by byte offset in <see cref="ScriptInstance.Num"/>, object fields by index in Refs. A
+    /// derived class's layout starts with its script base class's fields.</summary>
     internal sealed class ScriptType
     {
         public string Name, FullName;
         public int Index, NumBytes, RefCount;
         public bool IsValueType;
+        public ScriptType Base;
         public int[] FieldOffsets;
         public HostBinding.StructLayout[] VtFieldLayouts;
+        /// <summary>The script struct type of each field, or null; such a field holds its own
+        /// instance in Refs.</summary>
+        public ScriptType[] FieldStructs;
+        /// <summary>The Refs index and type of every instance field, base fields included, that
+        /// holds a script struct.</summary>
+        public readonly List<(int Ref, ScriptType Type)> StructRefs = new();
         public ScriptInstance Statics;
     }
 
@@ -146,7 +154,11 @@ namespace IlInterpreter.Interpreter
         public byte[] Num;
         public object[] Refs;
 
-        public ScriptInstance(ScriptType type) : this(type, type.NumBytes, type.RefCount) { }
+        /// <summary>A default instance: zeroed, with a default instance in each script-struct field.</summary>
+        public ScriptInstance(ScriptType type) : this(type, type.NumBytes, type.RefCount)
+        {
+            foreach (var (r, t) in type.StructRefs) Refs[r] = new ScriptInstance(t);
+        }
         public ScriptInstance(ScriptType type, int numBytes, int refCount)
         {
             Type = type;
@@ -159,6 +171,8 @@ namespace IlInterpreter.Interpreter
             var c = (ScriptInstance)MemberwiseClone();
             c.Num = (byte[])Num.Clone();
             c.Refs = (object[])Refs.Clone();
+            // Script-struct fields are values, so the copy gets its own.
+            foreach (var (r, _) in Type.StructRefs) c.Refs[r] = (Refs[r] as ScriptInstance)?.Clone();
             return c;
         }
 
@@ -178,7 +192,7 @@ namespace IlInterpreter.Interpreter
         public string Name;
         public ScriptType Type;
         public int Index, LocalCount, ArgCount;
-        public bool IsStatic, IsVoid, ReturnIsBool, HasHandlers;
+        public bool IsStatic, IsVoid, ReturnIsBool, HasHandlers, IsVirtual;
         public Type ReturnType;
         public Type[] ParamTypes, LocalTypes;
         public byte[] IL;
@@ -199,6 +213,8 @@ namespace IlInterpreter.Interpreter
         public readonly Dictionary<int, FieldInfo> HostFields = new();
         public readonly Dictionary<int, string> Strings = new();
         public readonly Dictionary<int, Type> TypeTokens = new();
+        /// <summary>The override that a virtual method resolves to, by method and receiver type index.</summary>
+        public readonly Dictionary<(int, int), ParsedMethod> Overrides = new();
         /// <summary>Metadata tokens that IR records name by index.</summary>
         public readonly List<int> Tokens = new();
         public readonly List<uint> IrList = new();
@@ -223,13 +239,24 @@ namespace IlInterpreter.Interpreter
                 asm.Types.Add(st);
                 asm.TypesByToken[MetadataTokens.GetToken(th)] = st;
             }
-            foreach (var th in md.TypeDefinitions)
+            // Script-struct static fields get their default instances once every type is laid out.
+            var staticStructs = new List<(ScriptType, int, ScriptType)>();
+            void LayOut(TypeDefinitionHandle th, ScriptType st)
             {
-                if (!asm.TypesByToken.TryGetValue(MetadataTokens.GetToken(th), out var st)) continue;
+                if (st.FieldOffsets != null) return;
                 var td = md.GetTypeDefinition(th);
+                if (td.BaseType.Kind == HandleKind.TypeDefinition)
+                {
+                    st.Base = asm.TypesByToken[MetadataTokens.GetToken(td.BaseType)];
+                    LayOut((TypeDefinitionHandle)td.BaseType, st.Base);
+                    st.NumBytes = st.Base.NumBytes;
+                    st.RefCount = st.Base.RefCount;
+                    st.StructRefs.AddRange(st.Base.StructRefs);
+                }
                 var fields = td.GetFields().ToArray();
                 st.FieldOffsets = new int[fields.Length];
                 st.VtFieldLayouts = new HostBinding.StructLayout[fields.Length];
+                st.FieldStructs = new ScriptType[fields.Length];
                 int sBytes = 0, sRefs = 0;
                 for (int i = 0; i < fields.Length; i++)
                 {
@@ -247,9 +274,25 @@ namespace IlInterpreter.Interpreter
                     ref int refs = ref (isStatic ? ref sRefs : ref st.RefCount);
                     if (k == SType.O) st.FieldOffsets[i] = refs++;
                     else { st.FieldOffsets[i] = bytes; bytes += k is SType.I8 or SType.R8 ? 8 : k == SType.Vt ? (lay.Size + 3) & ~3 : 4; }
+                    if (ft != typeof(ValueType)) continue;
+                    // The signature names the script struct: header, then the type's handle.
+                    var sig = md.GetBlobReader(fd.Signature);
+                    sig.ReadSignatureHeader();
+                    if (sig.ReadSignatureTypeCode() != SignatureTypeCode.TypeHandle
+                        || !asm.TypesByToken.TryGetValue(MetadataTokens.GetToken(sig.ReadTypeHandle()), out var sct)) continue;
+                    st.FieldStructs[i] = sct;
+                    if (isStatic) staticStructs.Add((st, st.FieldOffsets[i], sct));
+                    else st.StructRefs.Add((st.FieldOffsets[i], sct));
                 }
                 st.Statics = new ScriptInstance(st, sBytes, sRefs);
-                foreach (var mh in td.GetMethods())
+            }
+            foreach (var th in md.TypeDefinitions)
+                if (asm.TypesByToken.TryGetValue(MetadataTokens.GetToken(th), out var st)) LayOut(th, st);
+            foreach (var (st, r, sct) in staticStructs) st.Statics.Refs[r] = new ScriptInstance(sct);
+            foreach (var th in md.TypeDefinitions)
+            {
+                if (!asm.TypesByToken.TryGetValue(MetadataTokens.GetToken(th), out var st)) continue;
+                foreach (var mh in md.GetTypeDefinition(th).GetMethods())
                 {
                     var mdef = md.GetMethodDefinition(mh);
                     var sig = mdef.DecodeSignature(asm, null);
@@ -257,6 +300,7 @@ namespace IlInterpreter.Interpreter
                     {
                         Name = md.GetString(mdef.Name), Type = st, Index = asm.Methods.Count,
                         IsStatic = (mdef.Attributes & MethodAttributes.Static) != 0,
+                        IsVirtual = (mdef.Attributes & MethodAttributes.Virtual) != 0,
                         ReturnType = sig.ReturnType, IsVoid = sig.ReturnType == typeof(void),
                         ReturnIsBool = sig.ReturnType == typeof(bool), ParamTypes = sig.ParameterTypes.ToArray(),
                         LocalTypes = Type.EmptyTypes, IL = Array.Empty<byte>(),
@@ -289,18 +333,31 @@ namespace IlInterpreter.Interpreter
             return HostBinding.StructLayout.Of(t) != null ? SType.Vt : SType.O;
         }
 
+        /// <summary>The method that a callvirt of m runs on receiver o: the nearest override up o's
+        /// script class chain, found by name and parameter types.</summary>
+        public ParsedMethod Override(ParsedMethod m, object o)
+        {
+            if (o is not ScriptInstance si || si.Type == m.Type && m.IL.Length > 0) return m;
+            if (Overrides.TryGetValue((m.Index, si.Type.Index), out var r)) return r;
+            for (var t = si.Type; t != null && r == null; t = t.Base)
+                r = Methods.FirstOrDefault(c => c.Type == t && c.IsVirtual && c.IL.Length > 0 && c.Name == m.Name
+                                                && c.ParamTypes.SequenceEqual(m.ParamTypes));
+            return Overrides[(m.Index, si.Type.Index)] = r
+                ?? throw new ScriptRuntimeException($"No implementation of {m.Type.FullName}.{m.Name} on {si.Type.FullName}");
+        }
+
         public string UserString(int token) =>
             Strings.TryGetValue(token, out var s) ? s : Strings[token] = _md.GetUserString(MetadataTokens.UserStringHandle(token));
 
         /// <summary>The host type named by a TypeDef, TypeRef or TypeSpec token; script types
-        /// are held as objects.</summary>
+        /// are held as objects, script enums as their underlying type.</summary>
         public Type TypeOfToken(int token)
         {
             if (TypeTokens.TryGetValue(token, out var t)) return t;
             var h = MetadataTokens.EntityHandle(token);
             t = h.Kind switch
             {
-                HandleKind.TypeDefinition => typeof(object),
+                HandleKind.TypeDefinition => GetTypeFromDefinition(_md, (TypeDefinitionHandle)h, 0),
                 HandleKind.TypeReference => GetTypeFromReference(_md, (TypeReferenceHandle)h, 0),
                 _ => GetTypeFromSpecification(_md, null, (TypeSpecificationHandle)h, 0),
             };
@@ -360,8 +417,19 @@ namespace IlInterpreter.Interpreter
             PrimitiveTypeCode.TypedReference => typeof(TypedReference), _ => typeof(object),
         };
 
-        public Type GetTypeFromDefinition(MetadataReader reader, TypeDefinitionHandle handle, byte rawTypeKind) =>
-            rawTypeKind == (byte)SignatureTypeKind.ValueType ? typeof(ValueType) : typeof(ScriptInstance);
+        /// <summary>A script enum is its underlying integer type, the type of its value__ field.</summary>
+        public Type GetTypeFromDefinition(MetadataReader reader, TypeDefinitionHandle handle, byte rawTypeKind)
+        {
+            var td = reader.GetTypeDefinition(handle);
+            if (td.BaseType.Kind == HandleKind.TypeReference
+                && reader.GetString(reader.GetTypeReference((TypeReferenceHandle)td.BaseType).Name) == "Enum")
+                foreach (var fh in td.GetFields())
+                {
+                    var fd = reader.GetFieldDefinition(fh);
+                    if ((fd.Attributes & FieldAttributes.Static) == 0) return fd.DecodeSignature(this, null);
+                }
+            return rawTypeKind == (byte)SignatureTypeKind.ValueType ? typeof(ValueType) : typeof(ScriptInstance);
+        }
 
         public Type GetTypeFromReference(MetadataReader reader, TypeReferenceHandle handle, byte rawTypeKind)
         {

@@ -283,8 +283,9 @@ namespace IlInterpreter.Interpreter
                             case Op.brfalse_o: ip = refs[bp + (int)p[1]] == null ? (int)p[2] : ip + 3; break;
                             case Op.@switch: { uint v = *(uint*)a; ip = v < p[2] ? (int)p[3 + v] : ip + 3 + (int)p[2]; break; }
 
-                            case Op.call: {
+                            case Op.call: case Op.callvirt: {
                                 var callee = parsed.Methods[(int)p[2]];
+                                if (op == Op.callvirt) callee = parsed.Override(callee, refs[bp + (int)p[4]]);
                                 var clm = callee.Lowered;
                                 int n = (int)p[3], nbp = bp + lm.FrameSize;
                                 if (_framesTop >= MaxCallDepth)
@@ -373,9 +374,15 @@ namespace IlInterpreter.Interpreter
                             case Op.stfld_vt_vt: Unsafe.CopyBlockUnaligned(a + p[2], c, (uint)slotS[p[3]].Size); ip += 4; break;
                             case Op.stfld_vt_r4: case Op.stfld_vt_i4: *(int*)(a + p[2]) = *(int*)c; ip += 4; break;
 
-                            case Op.newarr:
-                                refs[bp + (int)p[1]] = Array.CreateInstance(parsed.TypeOfToken(parsed.Tokens[(int)p[3]]), *(int*)b);
+                            case Op.newarr: {
+                                int tok = parsed.Tokens[(int)p[3]];
+                                var arr = Array.CreateInstance(parsed.TypeOfToken(tok), *(int*)b);
+                                // Each element of a script struct array starts as a default instance.
+                                if (parsed.TypesByToken.TryGetValue(tok, out var sct) && sct.IsValueType)
+                                    for (int q = 0; q < arr.Length; q++) arr.SetValue(new ScriptInstance(sct), q);
+                                refs[bp + (int)p[1]] = arr;
                                 ip += 4; break;
+                            }
                             case Op.ldlen: *(int*)a = ((Array)refs[bp + (int)p[2]]).Length; ip += 3; break;
                             case Op.ldelem: case Op.ldelem_o: {
                                 int d = (int)p[1];

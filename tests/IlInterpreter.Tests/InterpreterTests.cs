@@ -78,6 +78,30 @@ public class InterpreterTests : IDisposable
     }
 
     [Fact]
+    public void ScriptEnumsStructsAndClassHierarchiesGiveTheNativeResults()
+    {
+        foreach (int k in new[] { 0, 1, 2 }) Assert.Equal(T.Enums(k), _interp.Invoke("T.Enums", k));
+        Assert.Equal(typeof(int), _interp.Find("T.EnumArg").ParamTypes[0]);
+        Assert.Equal(T.EnumArg(Color.Blue), _interp.Invoke("T.EnumArg", 2));
+        Assert.Equal(T.StructField(5), _interp.Invoke("T.StructField", 5));
+        Assert.Equal(T.StructArray(7), _interp.Invoke("T.StructArray", 7));
+        Assert.Equal(T.Inherit(5), _interp.Invoke("T.Inherit", 5));
+        foreach (int x in new[] { 0, 3 }) Assert.Equal(T.Virt(x), _interp.Invoke("T.Virt", x));
+        Assert.Equal(T.Abstract(3), _interp.Invoke("T.Abstract", 3));
+    }
+
+    [Fact]
+    public void BaseCallsAreNotDispatchedToTheOverride() => Assert.Equal(T.BaseCall(4), _interp.Invoke("T.BaseCall", 4));
+
+    [Fact]
+    public void ScriptStructFieldsElementsAndLocalsAreCopiedByValue()
+    {
+        Assert.Equal(T.CopyField(4), _interp.Invoke("T.CopyField", 4));
+        Assert.Equal(T.CopyElem(4), _interp.Invoke("T.CopyElem", 4));
+        Assert.Equal(T.CopyLocal(6), _interp.Invoke("T.CopyLocal", 6));
+    }
+
+    [Fact]
     public void UnknownMethodAndBadArgumentCountAreReported()
     {
         Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Nope"));
