@@ -10,6 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Runtime.CompilerServices;
 
 namespace IlInterpreter.Interpreter
 {
@@ -395,6 +397,44 @@ namespace IlInterpreter.Interpreter
                             break;
                         }
 
+                        case ILOpCode.Ldind_i1: case ILOpCode.Ldind_u1: case ILOpCode.Ldind_i2: case ILOpCode.Ldind_u2:
+                        case ILOpCode.Ldind_i4: case ILOpCode.Ldind_u4: case ILOpCode.Ldind_i8: case ILOpCode.Ldind_i:
+                        case ILOpCode.Ldind_r4: case ILOpCode.Ldind_r8: case ILOpCode.Ldind_ref: {
+                            var k = op switch
+                            {
+                                ILOpCode.Ldind_i8 or ILOpCode.Ldind_i => SType.I8, ILOpCode.Ldind_r4 => SType.R4,
+                                ILOpCode.Ldind_r8 => SType.R8, ILOpCode.Ldind_ref => SType.O, _ => SType.I4,
+                            };
+                            var (a, _) = S[--st.sp];
+                            int d = AllocSlot(ref st.frameSize, slotTypes, slotStructs, k);
+                            EmitIndirect(ir, irToIl, ref st, a, d, k, false, op, at, m);
+                            S[st.sp++] = (d, k);
+                            break;
+                        }
+                        case ILOpCode.Stind_i1: case ILOpCode.Stind_i2: case ILOpCode.Stind_i4: case ILOpCode.Stind_i8:
+                        case ILOpCode.Stind_i: case ILOpCode.Stind_r4: case ILOpCode.Stind_r8: case ILOpCode.Stind_ref: {
+                            var k = op switch
+                            {
+                                ILOpCode.Stind_i8 or ILOpCode.Stind_i => SType.I8, ILOpCode.Stind_r4 => SType.R4,
+                                ILOpCode.Stind_r8 => SType.R8, ILOpCode.Stind_ref => SType.O, _ => SType.I4,
+                            };
+                            var (v, _) = S[--st.sp];
+                            var (a, _) = S[--st.sp];
+                            EmitIndirect(ir, irToIl, ref st, a, v, k, true, op, at, m);
+                            break;
+                        }
+                        case ILOpCode.Ldtoken: {
+                            // Only a field's token, whose initial data RuntimeHelpers.InitializeArray
+                            // copies into an array; the slot carries the token index.
+                            int tok = BitConverter.ToInt32(il, ip);
+                            ip += 4;
+                            if (MetadataTokens.EntityHandle(tok).Kind != HandleKind.FieldDefinition) throw Unsupported(op, at, m);
+                            int d = AllocSlot(ref st.frameSize, slotTypes, slotStructs, SType.O);
+                            st.addrFldTokBySlot[d] = Tok(tokens, tok);
+                            S[st.sp++] = (d, SType.O);
+                            break;
+                        }
+
                         case ILOpCode.Box: {
                             int tok = BitConverter.ToInt32(il, ip);
                             ip += 4;
@@ -526,6 +566,13 @@ namespace IlInterpreter.Interpreter
                 var mb = he.ResolvedMethod;
                 int n = he.Binding.ParamCount;
                 var ctorLay = he.ReceiverStruct;
+                // An array initializer: the array is filled from the field data that ldtoken named.
+                if (mb.DeclaringType == typeof(RuntimeHelpers) && mb.Name == nameof(RuntimeHelpers.InitializeArray))
+                {
+                    Emit3(ir, irToIl, Op.initarr, S[st.sp - 2].slot, st.addrFldTokBySlot[S[st.sp - 1].slot], at);
+                    st.sp -= 2;
+                    return;
+                }
                 // A base constructor called on a script object's 'this' has nothing to set up.
                 if (mb is ConstructorInfo && !isNew && !mb.DeclaringType.IsValueType) { st.sp -= n + 1; return; }
                 if (mb is ConstructorInfo)
@@ -623,6 +670,52 @@ namespace IlInterpreter.Interpreter
             }
 
             /// <summary>
+            /// ldind (store false: val is the result slot) or stind (val is the value slot) through a
+            /// tracked address: a local or argument, or a member of the struct it holds (tag 0 or
+            /// more); a script object's or static field, or a member of the struct in it (-1); an
+            /// array element, or a member of its host struct through a copy (-3).
+            /// </summary>
+            private static void EmitIndirect(List<uint> ir, List<int> irToIl, ref LowerState st, int addr, int val, SType k,
+                bool store, ILOpCode op, int at, ParsedMethod m)
+            {
+                int tag = st.addrTagBySlot[addr], off = st.addrByteOffBySlot[addr];
+                int obj = st.addrFldObjBySlot[addr], x = st.addrFldTokBySlot[addr];
+                var lay = st.addrElemLayoutBySlot[addr];
+                if (tag >= 0)
+                {
+                    if (!store) { Emit3(ir, irToIl, Op.mov, val, tag + off / 4, at); return; }
+                    ProtectStackAliases(ir, irToIl, st.evalStack, st.sp, ref st.frameSize, st.slotTypes, st.slotStructs, tag, at);
+                    if (off != 0 || st.slotTypes[tag] is SType.Vt or SType.Str)
+                        Emit4(ir, irToIl, k == SType.R4 ? Op.stfld_vt_r4 : Op.stfld_vt_i4, tag, off, val, at);
+                    else Emit3(ir, irToIl, Op.mov, tag, val, at);
+                }
+                else if (tag == -1)
+                {
+                    int foff = st.addrFldOffBySlot[addr] + off;
+                    if (store) Emit4(ir, irToIl, k switch { SType.O => Op.stfld_sc_o, SType.I8 or SType.R8 => Op.stfld_sc_r8, _ => Op.stfld_sc_i4 },
+                        obj, foff, val, at);
+                    else Emit4(ir, irToIl, k switch
+                    {
+                        SType.O => Op.ldfld_sc_o, SType.I8 or SType.R8 => Op.ldfld_sc_r8, SType.R4 => Op.ldfld_sc_r4, _ => Op.ldfld_sc_i4,
+                    }, val, obj, foff, at);
+                }
+                else if (tag == -3 && lay == null)
+                {
+                    if (store) Emit4(ir, irToIl, Op.stelem, obj, x, val, at);
+                    else Emit4(ir, irToIl, k == SType.O ? Op.ldelem_o : Op.ldelem, val, obj, x, at);
+                }
+                else if (tag == -3)
+                {
+                    int tmp = NewSlot(ref st.frameSize, st.slotTypes, st.slotStructs, lay.HostType, out _);
+                    Emit4(ir, irToIl, Op.ldelem, tmp, obj, x, at);
+                    if (!store) { Emit3(ir, irToIl, Op.mov, val, tmp + off / 4, at); return; }
+                    Emit4(ir, irToIl, k == SType.R4 ? Op.stfld_vt_r4 : Op.stfld_vt_i4, tmp, off, val, at);
+                    Emit4(ir, irToIl, Op.stelem, obj, x, tmp, at);
+                }
+                else throw Unsupported(op, at, m);
+            }
+
+            /// <summary>
             /// A member of a host struct, reached through a struct value or an address. A struct
             /// held in a script field or an array element is copied into a temp, and a store writes
             /// the temp back.
@@ -632,6 +725,14 @@ namespace IlInterpreter.Interpreter
             {
                 var S = st.evalStack;
                 var hf = asm.HostField(tok);
+                if (op == ILOpCode.Ldsfld && hf.IsStatic)
+                {
+                    // A host static field's value; the object cell is not read for a static field.
+                    int sd = NewSlot(ref st.frameSize, st.slotTypes, st.slotStructs, hf.FieldType, out var sk);
+                    Emit4(ir, irToIl, Op.ldflda_unknown_i4, sd, sd, Tok(asm.Tokens, tok), at);
+                    S[st.sp++] = (sd, sk);
+                    return;
+                }
                 var hl = HostBinding.StructLayout.Of(hf.DeclaringType);
                 if (hl == null || op is ILOpCode.Ldsfld or ILOpCode.Ldsflda or ILOpCode.Stsfld) throw Unsupported(op, at, m);
                 var (foff, fk) = hl.Fields[hf.Name];
@@ -641,7 +742,21 @@ namespace IlInterpreter.Interpreter
                 if (srcT != SType.Vt)
                 {
                     if (tag >= 0) { baseSlot = tag; boff += st.addrByteOffBySlot[src]; }
-                    else if (tag is -1 or -3 && op != ILOpCode.Ldflda)
+                    else if (tag is -1 or -3 && op == ILOpCode.Ldflda)
+                    {
+                        // A member of a struct in an object field or an array element: the same
+                        // place, foff bytes further in.
+                        int ra = AllocSlot(ref st.frameSize, st.slotTypes, st.slotStructs, SType.O);
+                        st.addrTagBySlot[ra] = tag;
+                        st.addrFldObjBySlot[ra] = st.addrFldObjBySlot[src];
+                        st.addrFldTokBySlot[ra] = st.addrFldTokBySlot[src];
+                        st.addrByteOffBySlot[ra] = st.addrByteOffBySlot[src] + foff;
+                        st.addrFldOffBySlot[ra] = st.addrFldOffBySlot[src];
+                        st.addrElemLayoutBySlot[ra] = st.addrElemLayoutBySlot[src];
+                        S[st.sp++] = (ra, SType.O);
+                        return;
+                    }
+                    else if (tag is -1 or -3)
                     {
                         baseSlot = NewSlot(ref st.frameSize, st.slotTypes, st.slotStructs, hl.HostType, out _);
                         Emit4(ir, irToIl, tag == -1 ? Op.ldfld_sc_vt : Op.ldelem, baseSlot, st.addrFldObjBySlot[src],

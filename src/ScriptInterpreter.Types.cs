@@ -35,7 +35,7 @@ namespace IlInterpreter.Interpreter
         conv, br, brtrue, brfalse, brtrue_o, brfalse_o, @switch, call, callvirt, ret, call_host, call_host_byref,
         ldfld_sc_i4, ldfld_sc_r4, ldfld_sc_r8, ldfld_sc_vt, ldfld_sc_o, stfld_sc_i4, stfld_sc_r8, stfld_sc_vt, stfld_sc_o,
         ldflda_unknown_i4, ldflda_unknown_r4, ldflda_unknown_r8, ldfld_vt_vt, stfld_vt_vt, stfld_vt_r4, stfld_vt_i4,
-        newarr, ldlen, ldelem, ldelem_o, stelem,
+        newarr, ldlen, ldelem, ldelem_o, stelem, initarr,
     }
 
     /// <summary>One 4-byte numeric cell; I8 and R8 values span two.</summary>
@@ -346,6 +346,11 @@ namespace IlInterpreter.Interpreter
                 ?? throw new ScriptRuntimeException($"No implementation of {m.Type.FullName}.{m.Name} on {si.Type.FullName}");
         }
 
+        /// <summary>The first length bytes of a field's initial data in the script file.</summary>
+        public byte[] FieldData(int token, int length) =>
+            _pe.GetSectionData(_md.GetFieldDefinition((FieldDefinitionHandle)MetadataTokens.EntityHandle(token)).GetRelativeVirtualAddress())
+                .GetContent(0, length).ToArray();
+
         public string UserString(int token) =>
             Strings.TryGetValue(token, out var s) ? s : Strings[token] = _md.GetUserString(MetadataTokens.UserStringHandle(token));
 
@@ -375,21 +380,36 @@ namespace IlInterpreter.Interpreter
             return HostFields[token] = fi;
         }
 
-        /// <summary>The host method or constructor a MemberRef token names, found by reflection.</summary>
+        /// <summary>The host method or constructor a MemberRef token names, found by reflection;
+        /// a MethodSpec token names a generic host method, made with its type arguments.</summary>
         public HostEntry Host(int token)
         {
             if (Hosts.TryGetValue(token, out var he)) return he;
             var h = MetadataTokens.EntityHandle(token);
+            ImmutableArray<Type> targs = default;
+            if (h.Kind == HandleKind.MethodSpecification)
+            {
+                var spec = _md.GetMethodSpecification((MethodSpecificationHandle)h);
+                targs = spec.DecodeSignature(this, null)
+                    .Select(t => t == typeof(ScriptInstance) || t == typeof(ValueType) ? typeof(object) : t).ToImmutableArray();
+                h = spec.Method;
+            }
             if (h.Kind != HandleKind.MemberReference)
                 throw new NotSupportedException($"IR lowering: call target {h.Kind} 0x{token:X8}");
             var mr = _md.GetMemberReference((MemberReferenceHandle)h);
             Type parent = TypeOfToken(MetadataTokens.GetToken(mr.Parent));
             string name = _md.GetString(mr.Name);
-            var sig = mr.DecodeMethodSignature(this, null);
+            var sig = mr.DecodeMethodSignature(this, targs.IsDefault ? null : targs);
             var ps = sig.ParameterTypes.ToArray();
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-            MethodBase mb = name == ".ctor" ? parent.GetConstructor(all, null, ps, null) : parent.GetMethod(name, all, null, ps, null);
-            mb ??= (name == ".ctor" ? parent.GetConstructors(all) : (IEnumerable<MethodBase>)parent.GetMethods(all).Where(x => x.Name == name))
+            const BindingFlags ctors = all & ~BindingFlags.Static;
+            MethodBase mb = !targs.IsDefault
+                ? parent.GetMethods(all).Where(x => x.Name == name && x.IsGenericMethodDefinition && x.GetParameters().Length == ps.Length
+                                                    && x.GetGenericArguments().Length == targs.Length)
+                    .Select(x => x.MakeGenericMethod(targs.ToArray()))
+                    .FirstOrDefault(x => x.GetParameters().Select(q => q.ParameterType).SequenceEqual(ps))
+                : name == ".ctor" ? parent.GetConstructor(ctors, null, ps, null) : parent.GetMethod(name, all, null, ps, null);
+            mb ??= (name == ".ctor" ? parent.GetConstructors(ctors) : (IEnumerable<MethodBase>)parent.GetMethods(all).Where(x => x.Name == name))
                 .FirstOrDefault(x => x.GetParameters().Length == ps.Length)
                 ?? throw new MissingMethodException(parent.FullName, name);
             he = new HostEntry
@@ -459,7 +479,8 @@ namespace IlInterpreter.Interpreter
         public Type GetPinnedType(Type e) => e;
         public Type GetModifiedType(Type modifier, Type unmodified, bool isRequired) => unmodified;
         public Type GetFunctionPointerType(MethodSignature<Type> signature) => typeof(IntPtr);
-        public Type GetGenericMethodParameter(object ctx, int index) => typeof(object);
+        /// <summary>A generic host method's type argument, when ctx holds them.</summary>
+        public Type GetGenericMethodParameter(object ctx, int index) => ctx is ImmutableArray<Type> targs ? targs[index] : typeof(object);
         public Type GetGenericTypeParameter(object ctx, int index) => typeof(object);
         public Type GetGenericInstantiation(Type generic, ImmutableArray<Type> args) =>
             args.Any(a => a == typeof(ScriptInstance) || a == typeof(ValueType)) ? typeof(object) : generic.MakeGenericType(args.ToArray());

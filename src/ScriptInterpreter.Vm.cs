@@ -395,6 +395,12 @@ namespace IlInterpreter.Interpreter
                                 arr.SetValue(ToHost(Load(bp + s, slotT[s], slotS[s]), arr.GetType().GetElementType()), *(int*)b);
                                 ip += 4; break;
                             }
+                            case Op.initarr: {
+                                var arr = (Array)refs[bp + (int)p[1]];
+                                var data = parsed.FieldData(parsed.Tokens[(int)p[2]], Buffer.ByteLength(arr));
+                                Buffer.BlockCopy(data, 0, arr, 0, data.Length);
+                                ip += 3; break;
+                            }
                             default: throw new InvalidOperationException($"VM: unknown op {op}");
                         }
                     }

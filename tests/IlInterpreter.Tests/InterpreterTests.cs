@@ -102,6 +102,23 @@ public class InterpreterTests : IDisposable
     }
 
     [Fact]
+    public void AddressesArrayInitializersAndHostMembersGiveTheNativeResults()
+    {
+        Assert.Equal(L.LocalStruct(1.5f), _interp.Invoke("L.LocalStruct", 1.5f));
+        foreach (int n in new[] { 0, 7 }) Assert.Equal(L.ArrayElem(n), _interp.Invoke("L.ArrayElem", n));
+        Assert.Equal(L.DoubleElem(1.25), _interp.Invoke("L.DoubleElem", 1.25));
+        Assert.Equal(L.FieldStruct(2.5f), _interp.Invoke("L.FieldStruct", 2.5f));
+        Assert.Equal(L.StaticStruct(1), _interp.Invoke("L.StaticStruct", 1f));
+        Assert.Equal(L.ScriptStruct(4), _interp.Invoke("L.ScriptStruct", 4));
+        Assert.Equal(L.VecArray(4), _interp.Invoke("L.VecArray", 4));
+        foreach (int i in new[] { 2, 5 }) Assert.Equal(L.Initializer(i), _interp.Invoke("L.Initializer", i));
+        Assert.Equal(L.DoubleInit(3), _interp.Invoke("L.DoubleInit", 3));
+        foreach (int n in new[] { 0, 10 }) Assert.Equal(L.ListSum(n), _interp.Invoke("L.ListSum", n));
+        foreach (int n in new[] { 0, 3 }) Assert.Equal(L.Empty(n), _interp.Invoke("L.Empty", n));
+        foreach (int x in new[] { 9, 23 }) Assert.Equal(L.IndexOf(x), _interp.Invoke("L.IndexOf", x));
+    }
+
+    [Fact]
     public void UnknownMethodAndBadArgumentCountAreReported()
     {
         Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Nope"));

@@ -1,4 +1,7 @@
-// Script-defined enums, structs and class hierarchies; run through the interpreter and natively.
+// Script-defined enums, structs and class hierarchies, and ordinary C# that compiles to address
+// arithmetic, array initializers and host members; run through the interpreter and natively.
+using System;
+using System.Collections.Generic;
 using System.Numerics;
 
 public enum Color { Red, Green, Blue }
@@ -14,6 +17,8 @@ public class B : A { public int b; public string t; public override int V() => 2
 public class C : B { public int Base() => base.V(); }
 public abstract class Shape { public abstract int Area(); public int Twice() => Area() * 2; }
 public class Sq : Shape { public int k; public Sq(int k) { this.k = k; } public override int Area() => k * k; }
+public class Holder { public Vector3 V; public static Vector3 S = new Vector3(1, 2, 3); }
+public static class Table { public static readonly int[] Data = { 5, 6, 7, 8 }; }
 
 public static class T
 {
@@ -30,3 +35,18 @@ public static class T
     public static int CopyLocal(int k) { var p = new Pt(); p.I.Z = k; var q = p; q.I.Z = 1; return p.I.Z * 10 + q.I.Z; }
 }
 
+public static class L
+{
+    public static float LocalStruct(float x) { var v = new Vector3(x, 0, 0); v.X += 1; v.Y -= 2; return v.X * 10 + v.Y; }
+    public static int ArrayElem(int n) { var a = new int[3]; for (int i = 0; i < n; i++) a[i % 3] += i; a[1]++; return a[0] + a[1] * 10 + a[2] * 100; }
+    public static double DoubleElem(double d) { var a = new double[2]; a[1] += d; a[1] *= 3; return a[1]; }
+    public static float FieldStruct(float d) { var b = new Holder(); b.V.Y += d; b.V.X = 3; return b.V.Y + b.V.X; }
+    public static float StaticStruct(float d) { Holder.S.Z += d; return Holder.S.Z; }
+    public static int ScriptStruct(int a) { var p = new Pt { X = a, Y = 2 }; p.X += 3; var q = p; q.Y = 9; return p.X * 10 + p.Y + q.Y * 100; }
+    public static float VecArray(int n) { var a = new Vector3[n]; for (int i = 0; i < n; i++) { a[i].X += i; a[i].Z -= 1; } return a[n - 1].X + a[0].Z; }
+    public static int Initializer(int i) { var p = new int[] { 2, 3, 5, 7, 11, 13 }; return p[i] + Table.Data[i % 4]; }
+    public static double DoubleInit(int i) { var d = new double[] { 0.5, 1.5, 2.5, 3.5 }; return d[i] * 2; }
+    public static int ListSum(int n) { var l = new List<int>(); for (int i = 0; i < n; i++) l.Add(i); int s = 0; for (int i = 0; i < l.Count; i++) s += l[i]; return s; }
+    public static string Empty(int n) => n > 0 ? string.Empty + n : string.Empty;
+    public static int IndexOf(int x) { var a = new int[] { 4, 8, 15, 16, 23, 42 }; return Array.IndexOf(a, x); }
+}
