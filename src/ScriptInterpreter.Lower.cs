@@ -237,8 +237,19 @@ namespace IlInterpreter.Interpreter
                         case ILOpCode.Brtrue_s: case ILOpCode.Brtrue: case ILOpCode.Brfalse_s: case ILOpCode.Brfalse: {
                             int target = ReadBranchTarget(il, ref ip, op is ILOpCode.Brtrue_s or ILOpCode.Brfalse_s);
                             var (s, t) = S[--st.sp];
-                            if (t is not (SType.I4 or SType.O)) throw Unsupported(op, at, m);
                             bool onTrue = op is ILOpCode.Brtrue_s or ILOpCode.Brtrue;
+                            if (t == SType.I8)
+                            {
+                                // An int64 branches on whether it is non-zero: compare it with zero.
+                                int z = AllocSlot(ref st.frameSize, slotTypes, slotStructs, SType.I8);
+                                Emit4(ir, irToIl, Op.ldc8, z, 0, 0, at);
+                                int d = AllocSlot(ref st.frameSize, slotTypes, slotStructs, SType.I4);
+                                Emit4(ir, irToIl, Wide64(Op.ceq_i4, false), d, s, z, at);
+                                (s, t, onTrue) = (d, SType.I4, !onTrue);
+                            }
+                            if (t is not (SType.I4 or SType.O)) throw Unsupported(op, at, m);
+                            if (st.sp > 0 && target > at)
+                                MergeTopIntoJoinSlot(ir, irToIl, S, st.sp, ref st.frameSize, slotTypes, slotStructs, mergeSlotForEnd, target, at);
                             Op bop = t == SType.O ? (onTrue ? Op.brtrue_o : Op.brfalse_o) : (onTrue ? Op.brtrue : Op.brfalse);
                             Recbranch(at, target, st.sp, ref st);
                             Remember(stackAt, S, st.sp, at, target);
@@ -267,6 +278,9 @@ namespace IlInterpreter.Interpreter
                                 ILOpCode.Ble_un => (Op.cgt_un_i4, Op.cgt_r4, Op.cgt_r4_nn, Op.cgt_un_o, Op.brfalse),
                                 _ => (Op.clt_un_i4, Op.clt_un_r4, Op.clt_un_r4, Op.cgt_un_o, Op.brtrue),
                             };
+                            // A value beneath the two compared ones joins the target in its merge slot.
+                            if (st.sp > 2 && target > at)
+                                MergeTopIntoJoinSlot(ir, irToIl, S, st.sp - 2, ref st.frameSize, slotTypes, slotStructs, mergeSlotForEnd, target, at);
                             EmitCmpBranch(ir, irToIl, S, ref st.sp, ref st.frameSize, slotTypes, slotStructs, cI4, cR4, cO, cI4, cR4nn, bop,
                                 patch, target, at, st.branchTargetDepth);
                             Remember(stackAt, S, st.sp, at, target);

@@ -245,7 +245,7 @@ namespace IlInterpreter.Interpreter
             {
                 if (st.FieldOffsets != null) return;
                 var td = md.GetTypeDefinition(th);
-                if (td.BaseType.Kind == HandleKind.TypeDefinition)
+                if (!td.BaseType.IsNil && td.BaseType.Kind == HandleKind.TypeDefinition)
                 {
                     st.Base = asm.TypesByToken[MetadataTokens.GetToken(td.BaseType)];
                     LayOut((TypeDefinitionHandle)td.BaseType, st.Base);
@@ -483,6 +483,6 @@ namespace IlInterpreter.Interpreter
         public Type GetGenericMethodParameter(object ctx, int index) => ctx is ImmutableArray<Type> targs ? targs[index] : typeof(object);
         public Type GetGenericTypeParameter(object ctx, int index) => typeof(object);
         public Type GetGenericInstantiation(Type generic, ImmutableArray<Type> args) =>
-            args.Any(a => a == typeof(ScriptInstance) || a == typeof(ValueType)) ? typeof(object) : generic.MakeGenericType(args.ToArray());
+            generic.MakeGenericType(args.Select(a => a == typeof(ScriptInstance) || a == typeof(ValueType) ? typeof(object) : a).ToArray());
     }
 }

@@ -68,9 +68,13 @@ namespace IlInterpreter.Interpreter
                 SType.I8 => Unsafe.ReadUnaligned<long>(x), _ => *(int*)x,
             };
 
+            /// <summary>A script struct crosses to or from the host as a copy, as a struct value does.</summary>
+            private static object Copy(object v) => v is ScriptInstance { Type.IsValueType: true } sv ? sv.Clone() : v;
+
             /// <summary>Converts a boxed slot value to the host parameter type it is passed as.</summary>
             private static object ToHost(object v, Type pt)
             {
+                v = Copy(v);
                 if (pt.IsByRef) pt = pt.GetElementType();
                 if (v == null || pt.IsInstanceOfType(v)) return v;
                 if (pt.IsEnum) return Enum.ToObject(pt, v);
@@ -96,6 +100,7 @@ namespace IlInterpreter.Interpreter
             /// kind 0 a frame slot, 1 a script object field, 2 an array element.</summary>
             private void WriteBack(ParsedAssembly parsed, LoweredMethod lm, int bp, object v, int kind, int x, int y)
             {
+                v = Copy(v);
                 if (kind == 0) { Store(bp + x, lm.SlotTypes[x], lm.SlotStructs[x], v); return; }
                 if (kind == 2)
                 {
@@ -329,7 +334,7 @@ namespace IlInterpreter.Interpreter
                                     ? ci.Invoke(BindingFlags.DoNotWrapExceptions, null, hargs, null)
                                     : mb.Invoke(recv < 0 ? null : ToHost(Load(bp + recv, slotT[recv], slotS[recv]), mb.DeclaringType),
                                         BindingFlags.DoNotWrapExceptions, null, hargs, null);
-                                if (dst >= 0) Store(bp + dst, slotT[dst], slotS[dst], res);
+                                if (dst >= 0) Store(bp + dst, slotT[dst], slotS[dst], Copy(res));
                                 int next = ip + 5 + n;
                                 if (op == Op.call_host_byref)
                                 {

@@ -124,4 +124,21 @@ public class InterpreterTests : IDisposable
         Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Nope"));
         Assert.Throws<ScriptRuntimeException>(() => _interp.Invoke("Scripts.Fib"));
     }
+
+    [Fact]
+    public void EverydayScriptsGiveTheNativeResults()
+    {
+        Assert.Equal(Everyday.U.Iface(3), _interp.Invoke("U.Iface", 3f));
+        foreach (int n in new[] { 0, 5 }) Assert.Equal(Everyday.U.Nodes(n), _interp.Invoke("U.Nodes", n));
+        foreach (var k in new[] { "a", "b" }) Assert.Equal(Everyday.U.Lookup(k), _interp.Invoke("U.Lookup", k));
+        foreach (long n in new[] { 1L, 27L }) Assert.Equal(Everyday.U.Collatz(n), _interp.Invoke("U.Collatz", n));
+        foreach (int i in new[] { 1, 9 }) Assert.Equal(Everyday.U.OrDefault(i), _interp.Invoke("U.OrDefault", i));
+    }
+
+    [Fact]
+    public void ScriptStructsPassedToAndFromTheHostAreCopies()
+    {
+        Assert.Equal(L.StructList(7), _interp.Invoke("L.StructList", 7));
+        Assert.Equal(L.StructDict(3), _interp.Invoke("L.StructDict", 3));
+    }
 }

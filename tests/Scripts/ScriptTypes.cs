@@ -48,5 +48,7 @@ public static class L
     public static double DoubleInit(int i) { var d = new double[] { 0.5, 1.5, 2.5, 3.5 }; return d[i] * 2; }
     public static int ListSum(int n) { var l = new List<int>(); for (int i = 0; i < n; i++) l.Add(i); int s = 0; for (int i = 0; i < l.Count; i++) s += l[i]; return s; }
     public static string Empty(int n) => n > 0 ? string.Empty + n : string.Empty;
+    public static int StructList(int k) { var l = new List<Pt>(); var p = new Pt { X = k }; l.Add(p); p.X = 99; var q = l[0]; q.X += 1; return l[0].X * 1000 + q.X; }
+    public static int StructDict(int k) { var d = new Dictionary<int, Pt>(); d[1] = new Pt { X = k }; d.TryGetValue(1, out var q); q.X += 1; return d[1].X * 10 + q.X; }
     public static int IndexOf(int x) { var a = new int[] { 4, 8, 15, 16, 23, 42 }; return Array.IndexOf(a, x); }
 }
