@@ -334,14 +334,16 @@ namespace IlInterpreter.Interpreter
         }
 
         /// <summary>The method that a callvirt of m runs on receiver o: the nearest override up o's
-        /// script class chain, found by name and parameter types.</summary>
+        /// script class chain, found by name and parameter types; an explicit interface
+        /// implementation (named Interface.Method) anywhere up the chain comes first.</summary>
         public ParsedMethod Override(ParsedMethod m, object o)
         {
             if (o is not ScriptInstance si || si.Type == m.Type && m.IL.Length > 0) return m;
             if (Overrides.TryGetValue((m.Index, si.Type.Index), out var r)) return r;
-            for (var t = si.Type; t != null && r == null; t = t.Base)
-                r = Methods.FirstOrDefault(c => c.Type == t && c.IsVirtual && c.IL.Length > 0 && c.Name == m.Name
-                                                && c.ParamTypes.SequenceEqual(m.ParamTypes));
+            foreach (var name in new[] { m.Type.FullName + "." + m.Name, m.Name })
+                for (var t = si.Type; t != null && r == null; t = t.Base)
+                    r = Methods.FirstOrDefault(c => c.Type == t && c.IsVirtual && c.IL.Length > 0 && c.Name == name
+                                                    && c.ParamTypes.SequenceEqual(m.ParamTypes));
             return Overrides[(m.Index, si.Type.Index)] = r
                 ?? throw new ScriptRuntimeException($"No implementation of {m.Type.FullName}.{m.Name} on {si.Type.FullName}");
         }

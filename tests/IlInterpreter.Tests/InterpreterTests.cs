@@ -136,6 +136,12 @@ public class InterpreterTests : IDisposable
     }
 
     [Fact]
+    public void InterfaceCallsRunTheExplicitImplementation()
+    {
+        foreach (int k in new[] { 0, 1 }) Assert.Equal(Everyday.U.Explicit(k), _interp.Invoke("U.Explicit", k));
+    }
+
+    [Fact]
     public void ScriptStructsPassedToAndFromTheHostAreCopies()
     {
         Assert.Equal(L.StructList(7), _interp.Invoke("L.StructList", 7));

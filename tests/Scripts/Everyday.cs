@@ -5,6 +5,8 @@ namespace Everyday
 {
     public interface IShape { float Area(); }
     public class Sq : IShape { public float K; public float Area() => K * K; }
+    public class Ex : IShape { float IShape.Area() => 4; public virtual float Area() => 1; }
+    public class Ex2 : Ex { public override float Area() => 2; }
     public class Node { public int Val; public Node Next; }
     public static class U
     {
@@ -15,5 +17,6 @@ namespace Everyday
         public static long Collatz(long n) { long steps = 0; while (n != 1) { n = n % 2 == 0 ? n / 2 : 3 * n + 1; steps++; } return steps; }
         public static string Name(int i) => i >= 0 && i < Names.Length ? Names[i] : null;
         public static string OrDefault(int i) => (Name(i) ?? "many").ToUpper();
+        public static float Explicit(int k) { IShape s = k > 0 ? new Ex2() : new Ex(); return s.Area() + ((Ex)s).Area() * 10; }
     }
 }
