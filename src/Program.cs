@@ -4,6 +4,7 @@
  */
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace IlInterpreter.Interpreter
 {
@@ -27,6 +28,14 @@ namespace IlInterpreter.Interpreter
                 for (int i = 0; i < values.Length; i++)
                     values[i] = Convert.ChangeType(args[i + 2], method.ParamTypes[i], CultureInfo.InvariantCulture);
                 object result = interpreter.Invoke(args[1], values);
+                // A script object prints as its class's ToString override gives it, as .NET prints it.
+                for (var t = (result as ScriptInstance)?.Type; t != null; t = t.Base)
+                    if (interpreter.Methods.Contains(t.FullName + ".ToString")
+                        && interpreter.Find(t.FullName + ".ToString") is { IsVirtual: true, ParamTypes.Length: 0 })
+                    {
+                        result = interpreter.InvokeReceiver(t.FullName + ".ToString", result);
+                        break;
+                    }
                 if (!method.IsVoid) Console.WriteLine(Convert.ToString(result, CultureInfo.InvariantCulture));
                 return 0;
             }

@@ -327,7 +327,7 @@ namespace IlInterpreter.Interpreter
                                 else EmitScriptCall(ir, irToIl, ref st, callee, at, op == ILOpCode.Callvirt && callee.IsVirtual);
                                 break;
                             }
-                            EmitHostCall(ir, irToIl, ref st, asm, tok, op == ILOpCode.Newobj, at);
+                            EmitHostCall(ir, irToIl, ref st, asm, tok, op == ILOpCode.Newobj, at, op == ILOpCode.Callvirt);
                             break;
                         }
 
@@ -571,9 +571,11 @@ namespace IlInterpreter.Interpreter
             /// Calls a host method. Constructors and operators of a float/int host struct are
             /// inlined into per-field ops; other constructors run through call_host with no
             /// receiver; everything else goes through EmitCallHostByref, whose boxed wide or
-            /// struct result is then unboxed into a typed slot.
+            /// struct result is then unboxed into a typed slot. A callvirt of a virtual method
+            /// becomes callvirt_host, which runs a script override of it on a script receiver.
             /// </summary>
-            private static void EmitHostCall(List<uint> ir, List<int> irToIl, ref LowerState st, ParsedAssembly asm, int tok, bool isNew, int at)
+            private static void EmitHostCall(List<uint> ir, List<int> irToIl, ref LowerState st, ParsedAssembly asm, int tok, bool isNew, int at,
+                bool isVirtual = false)
             {
                 var S = st.evalStack;
                 var he = asm.Host(tok);
@@ -620,7 +622,7 @@ namespace IlInterpreter.Interpreter
                 }
                 EmitCallHostByref(ir, irToIl, S, ref st.sp, ref st.frameSize, st.slotTypes, st.slotStructs, st.addrTagBySlot,
                     st.addrFldObjBySlot, st.addrFldTokBySlot, st.addrByteOffBySlot, asm, asm.Tokens, he, Tok(asm.Tokens, tok),
-                    mb.GetParameters(), at);
+                    mb.GetParameters(), at, isVirtual && mb.IsVirtual ? Op.callvirt_host : Op.call_host_byref);
                 if (he.IsVoid || S[st.sp - 1].t != SType.O) return;
                 Type rt = ((MethodInfo)mb).ReturnType;
                 if (ParsedAssembly.STypeOf(rt) == SType.O) return;

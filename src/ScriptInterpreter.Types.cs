@@ -32,7 +32,7 @@ namespace IlInterpreter.Interpreter
         ceq_i4, cgt_i4, clt_i4, cgt_un_i4, clt_un_i4, ceq_i8, cgt_i8, clt_i8, cgt_un_i8, clt_un_i8,
         ceq_r4, cgt_r4, clt_r4, cgt_un_r4, clt_un_r4, ceq_r4_nn, cgt_r4_nn, clt_r4_nn,
         ceq_r8, cgt_r8, clt_r8, cgt_un_r8, clt_un_r8, ceq_o, cgt_un_o,
-        conv, br, brtrue, brfalse, brtrue_o, brfalse_o, @switch, call, callvirt, ret, call_host, call_host_byref,
+        conv, br, brtrue, brfalse, brtrue_o, brfalse_o, @switch, call, callvirt, ret, call_host, call_host_byref, callvirt_host,
         ldfld_sc_i4, ldfld_sc_r4, ldfld_sc_r8, ldfld_sc_vt, ldfld_sc_o, stfld_sc_i4, stfld_sc_r8, stfld_sc_vt, stfld_sc_o,
         ldflda_unknown_i4, ldflda_unknown_r4, ldflda_unknown_r8, ldfld_vt_vt, stfld_vt_vt, stfld_vt_r4, stfld_vt_i4,
         newarr, ldlen, ldelem, ldelem_o, stelem, initarr,
@@ -213,7 +213,7 @@ namespace IlInterpreter.Interpreter
         public readonly Dictionary<int, FieldInfo> HostFields = new();
         public readonly Dictionary<int, string> Strings = new();
         public readonly Dictionary<int, Type> TypeTokens = new();
-        /// <summary>The override that a virtual method resolves to, by method and receiver type index.</summary>
+        /// <summary>The override that a virtual method (a host one by ~token index) resolves to, by method and receiver type index.</summary>
         public readonly Dictionary<(int, int), ParsedMethod> Overrides = new();
         /// <summary>Metadata tokens that IR records name by index.</summary>
         public readonly List<int> Tokens = new();
@@ -233,6 +233,8 @@ namespace IlInterpreter.Interpreter
                 var td = md.GetTypeDefinition(th);
                 string name = md.GetString(td.Name), ns = md.GetString(td.Namespace);
                 if (name == "<Module>") continue;
+                if (td.GetGenericParameters().Count > 0)
+                    throw new NotSupportedException($"IR lowering: generic class {name} defined in the script is not supported");
                 var st = new ScriptType { Name = name, FullName = ns.Length > 0 ? ns + "." + name : name, Index = asm.Types.Count };
                 if (td.BaseType.Kind == HandleKind.TypeReference)
                     st.IsValueType = md.GetString(md.GetTypeReference((TypeReferenceHandle)td.BaseType).Name) == "ValueType";
@@ -340,12 +342,28 @@ namespace IlInterpreter.Interpreter
         {
             if (o is not ScriptInstance si || si.Type == m.Type && m.IL.Length > 0) return m;
             if (Overrides.TryGetValue((m.Index, si.Type.Index), out var r)) return r;
-            foreach (var name in new[] { m.Type.FullName + "." + m.Name, m.Name })
-                for (var t = si.Type; t != null && r == null; t = t.Base)
-                    r = Methods.FirstOrDefault(c => c.Type == t && c.IsVirtual && c.IL.Length > 0 && c.Name == name
-                                                    && c.ParamTypes.SequenceEqual(m.ParamTypes));
-            return Overrides[(m.Index, si.Type.Index)] = r
+            return Overrides[(m.Index, si.Type.Index)] = Nearest(si.Type, m.Type.FullName, m.Name, m.ParamTypes)
                 ?? throw new ScriptRuntimeException($"No implementation of {m.Type.FullName}.{m.Name} on {si.Type.FullName}");
+        }
+
+        /// <summary>The script override that a callvirt of host method mb (token index tok) runs
+        /// on receiver o, or null when o is no script object or its class chain has none.</summary>
+        public ParsedMethod Override(MethodBase mb, int tok, object o)
+        {
+            if (o is not ScriptInstance si || !mb.IsVirtual) return null;
+            if (Overrides.TryGetValue((~tok, si.Type.Index), out var r)) return r;
+            return Overrides[(~tok, si.Type.Index)] =
+                Nearest(si.Type, mb.DeclaringType.FullName, mb.Name, mb.GetParameters().Select(q => q.ParameterType));
+        }
+
+        private ParsedMethod Nearest(ScriptType from, string declaringType, string name, IEnumerable<Type> paramTypes)
+        {
+            ParsedMethod r = null;
+            foreach (var n in new[] { declaringType + "." + name, name })
+                for (var t = from; t != null && r == null; t = t.Base)
+                    r = Methods.FirstOrDefault(c => c.Type == t && c.IsVirtual && c.IL.Length > 0 && c.Name == n
+                                                    && c.ParamTypes.SequenceEqual(paramTypes));
+            return r;
         }
 
         /// <summary>The first length bytes of a field's initial data in the script file.</summary>
@@ -401,7 +419,7 @@ namespace IlInterpreter.Interpreter
             var mr = _md.GetMemberReference((MemberReferenceHandle)h);
             Type parent = TypeOfToken(MetadataTokens.GetToken(mr.Parent));
             string name = _md.GetString(mr.Name);
-            var sig = mr.DecodeMethodSignature(this, targs.IsDefault ? null : targs);
+            var sig = mr.DecodeMethodSignature(this, (parent.IsGenericType ? parent.GetGenericArguments() : null, targs));
             var ps = sig.ParameterTypes.ToArray();
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
             const BindingFlags ctors = all & ~BindingFlags.Static;
@@ -481,9 +499,11 @@ namespace IlInterpreter.Interpreter
         public Type GetPinnedType(Type e) => e;
         public Type GetModifiedType(Type modifier, Type unmodified, bool isRequired) => unmodified;
         public Type GetFunctionPointerType(MethodSignature<Type> signature) => typeof(IntPtr);
-        /// <summary>A generic host method's type argument, when ctx holds them.</summary>
-        public Type GetGenericMethodParameter(object ctx, int index) => ctx is ImmutableArray<Type> targs ? targs[index] : typeof(object);
-        public Type GetGenericTypeParameter(object ctx, int index) => typeof(object);
+        /// <summary>A generic host type's or method's type argument, when ctx holds them.</summary>
+        public Type GetGenericMethodParameter(object ctx, int index) =>
+            ctx is ValueTuple<Type[], ImmutableArray<Type>> { Item2.IsDefault: false } c ? c.Item2[index] : typeof(object);
+        public Type GetGenericTypeParameter(object ctx, int index) =>
+            ctx is ValueTuple<Type[], ImmutableArray<Type>> { Item1: not null } c ? c.Item1[index] : typeof(object);
         public Type GetGenericInstantiation(Type generic, ImmutableArray<Type> args) =>
             generic.MakeGenericType(args.Select(a => a == typeof(ScriptInstance) || a == typeof(ValueType) ? typeof(object) : a).ToArray());
     }

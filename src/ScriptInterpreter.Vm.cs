@@ -288,21 +288,28 @@ namespace IlInterpreter.Interpreter
                             case Op.brfalse_o: ip = refs[bp + (int)p[1]] == null ? (int)p[2] : ip + 3; break;
                             case Op.@switch: { uint v = *(uint*)a; ip = v < p[2] ? (int)p[3 + v] : ip + 3 + (int)p[2]; break; }
 
-                            case Op.call: case Op.callvirt: {
-                                var callee = parsed.Methods[(int)p[2]];
+                            case Op.call: case Op.callvirt: case Op.callvirt_host: {
+                                // callvirt_host has the call_host_byref record; a script override of
+                                // the host method runs as a script call with the receiver as 'this'.
+                                bool host = op == Op.callvirt_host;
+                                var callee = !host ? parsed.Methods[(int)p[2]]
+                                    : parsed.Override(parsed.Hosts[parsed.Tokens[(int)p[3]]].ResolvedMethod, (int)p[3],
+                                        slotT[p[2]] == SType.O ? refs[bp + (int)p[2]] : null);
+                                if (callee == null) goto case Op.call_host_byref;
                                 if (op == Op.callvirt) callee = parsed.Override(callee, refs[bp + (int)p[4]]);
                                 var clm = callee.Lowered;
-                                int n = (int)p[3], nbp = bp + lm.FrameSize;
+                                int n = host ? (int)p[4] + 1 : (int)p[3], nbp = bp + lm.FrameSize;
                                 if (_framesTop >= MaxCallDepth)
                                     throw new ScriptRuntimeException($"Script call depth over {MaxCallDepth} in {callee.Name}");
                                 if (!FrameFits(nbp, clm)) throw new ScriptRuntimeException("Script frame overflow");
                                 if (clm.RefClearLen > 0) Array.Clear(refs, nbp, clm.RefClearLen);
                                 for (int q = 0; q < n; q++)
                                 {
-                                    int s = (int)p[4 + q], d = clm.ArgSlot[q];
+                                    int s = (int)p[host && q == 0 ? 2 : 4 + q], d = clm.ArgSlot[q];
                                     Move(nbp + d, clm.SlotTypes[d], clm.SlotStructs[d], bp + s, slotT[s], slotS[s]);
                                 }
-                                _frames[_framesTop++] = new SavedFrame { Method = method, Ip = ip + 4 + n, Bp = bp, Dst = (int)p[1] };
+                                int resume = host ? ip + 5 + n + 4 * (int)p[4 + n] : ip + 4 + n;
+                                _frames[_framesTop++] = new SavedFrame { Method = method, Ip = resume, Bp = bp, Dst = (int)p[1] };
                                 method = callee; lm = clm; bp = nbp; f = num + (long)bp * 4;
                                 slotT = lm.SlotTypes; slotS = lm.SlotStructs; ip = lm.IrStart;
                                 break;
@@ -336,7 +343,7 @@ namespace IlInterpreter.Interpreter
                                         BindingFlags.DoNotWrapExceptions, null, hargs, null);
                                 if (dst >= 0) Store(bp + dst, slotT[dst], slotS[dst], Copy(res));
                                 int next = ip + 5 + n;
-                                if (op == Op.call_host_byref)
+                                if (op != Op.call_host)
                                 {
                                     int cnt = (int)ir[next++];
                                     for (int e = 0; e < cnt; e++, next += 4)

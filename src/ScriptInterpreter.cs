@@ -40,7 +40,8 @@ namespace IlInterpreter.Interpreter
         {
             /// <summary>
             /// Pops the receiver (when the binding has one) and n arguments, and pushes one typed
-            /// result unless the call is void. The emitted record is: call_host_byref, result slot
+            /// result unless the call is void. The emitted record is: op (call_host_byref, or
+            /// callvirt_host for a callvirt), result slot
             /// or -1, receiver slot or -1, tokIdx, n, the n argument slots, byrefCount, then four
             /// words per byref entry (parameter index, source kind 0 local / 1 object field / 2
             /// array element, source slot, token index or index slot) that the runtime uses for
@@ -51,7 +52,7 @@ namespace IlInterpreter.Interpreter
                 List<SType> slotTypes, List<HostBinding.StructLayout> slotStructs,
                 int[] addrTagBySlot, int[] addrFldObjBySlot, int[] addrFldTokBySlot, int[] addrByteOffBySlot,
                 ParsedAssembly asm, List<int> tokens, HostEntry hostEntry, int tokIdx,
-                System.Reflection.ParameterInfo[] ps, int instrStart)
+                System.Reflection.ParameterInfo[] ps, int instrStart, Op op = Op.call_host_byref)
             {
                 // Only I4 and R4 results get a typed slot; any other return type stays O. For
                 // example, a bool return maps to I4, while a double or long return stays O.
@@ -202,7 +203,7 @@ namespace IlInterpreter.Interpreter
                 }
                 // Each IR word gets a matching irToIl entry, so the two lists stay the same
                 // length.
-                ir.Add((uint)Op.call_host_byref); irToIl.Add(instrStart);
+                ir.Add((uint)op); irToIl.Add(instrStart);
                 ir.Add((uint)(retVoid ? -1 : result));    irToIl.Add(instrStart);
                 ir.Add((uint)(hostEntry.Binding.HasThis ? receiver : -1));  irToIl.Add(instrStart);
                 ir.Add((uint)tokIdx);         irToIl.Add(instrStart);
@@ -872,7 +873,7 @@ namespace IlInterpreter.Interpreter
                 string callArgs = "";
                 // For host calls, cell ip + 4 holds the argument count and the argument slots
                 // follow from ip + 5.
-                if (irop == Op.call_host || irop == Op.call_host_byref)
+                if (irop is Op.call_host or Op.call_host_byref or Op.callvirt_host)
                 {
                     int n = (int)irP[ip + 4];
                     var sb = new System.Text.StringBuilder(" args=[");

@@ -147,4 +147,34 @@ public class InterpreterTests : IDisposable
         Assert.Equal(L.StructList(7), _interp.Invoke("L.StructList", 7));
         Assert.Equal(L.StructDict(3), _interp.Invoke("L.StructDict", 3));
     }
+
+    [Fact]
+    public void CallvirtRunsObjectOverridesAndHostConstructorsBindAsNative()
+    {
+        Assert.Equal(Overrides.W.Show(5), _interp.Invoke("W.Show", 5));
+        Assert.Equal(Overrides.W.Hash(3), _interp.Invoke("W.Hash", 3));
+        foreach (int n in new[] { 250, 0 }) Assert.Equal(Overrides.W.Maybe(n), _interp.Invoke("W.Maybe", n));
+        foreach (int n in new[] { 5, 0 }) Assert.Equal(Overrides.W.FromArray(n), _interp.Invoke("W.FromArray", n));
+        Assert.Equal(Overrides.W.CopyDict(3), _interp.Invoke("W.CopyDict", 3));
+    }
+
+    [Fact]
+    public void GenericHostMethodsKeepTheirOwnTypeArguments() => Assert.Equal(Overrides.W.Joined(4), _interp.Invoke("W.Joined", 4));
+
+    [Fact]
+    public void TheRunCommandPrintsAScriptObjectAsItsToStringOverride()
+    {
+        string Run(string call)
+        {
+            var output = new System.IO.StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(output);
+            try { typeof(ScriptInterpreter).Assembly.EntryPoint.Invoke(null, new object[] { new[] { typeof(Scripts).Assembly.Location, call, "1234" } }); }
+            finally { Console.SetOut(stdout); }
+            return output.ToString().Trim();
+        }
+        Assert.Equal("12.34", Run("W.Pay"));
+        Assert.Equal("12.34", Run("W.Tipped"));
+        Assert.Equal("Overrides.Bare", Run("W.Bare"));
+    }
 }
