@@ -289,9 +289,10 @@ namespace IlInterpreter.Interpreter
                         case ILOpCode.Conv_i8: case ILOpCode.Conv_u8:
                             if (simSp > 0) simStack[simSp - 1] = SType.I8;
                             break;
-                        // Box only skips its token here; the top entry keeps its previous kind.
+                        // Box skips its token and leaves an object reference on top.
                         case ILOpCode.Box:
                             ip += 4;
+                            if (simSp > 0) simStack[simSp - 1] = SType.O;
                             break;
 
                         // ────── 조건 분기 ──────
@@ -363,8 +364,8 @@ namespace IlInterpreter.Interpreter
                                 // pop 1+nArgs 필요. 정밀 계산 어려우니 simSp = 0 리셋.
                                 simSp = 0;
                             } else if (op == ILOpCode.Ldfld || op == ILOpCode.Ldflda || op == ILOpCode.Ldsfld) {
-                                // pop 1, push O
-                                if (simSp > 0) simSp--;
+                                // pop 1 (a static field load pops nothing), push O
+                                if (simSp > 0 && op != ILOpCode.Ldsfld) simSp--;
                                 // Field loads, including Ldflda's address, are recorded as O, so a
                                 // local stored from a field ends as O even when the field is
                                 // numeric.

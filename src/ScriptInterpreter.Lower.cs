@@ -483,6 +483,7 @@ namespace IlInterpreter.Interpreter
                                 break;
                             }
                             if (tag < 0) throw Unsupported(op, at, m);
+                            ProtectStackAliases(ir, irToIl, S, st.sp, ref st.frameSize, slotTypes, slotStructs, tag, at);
                             // A script struct gets a fresh instance; a host value is zeroed in place.
                             if (asm.TypesByToken.TryGetValue(tok, out var sct)) Emit3(ir, irToIl, Op.newsc, tag, sct.Index, at);
                             else
@@ -789,6 +790,7 @@ namespace IlInterpreter.Interpreter
                 }
                 else if (op == ILOpCode.Stfld)
                 {
+                    if (tag >= 0) ProtectStackAliases(ir, irToIl, S, st.sp, ref st.frameSize, st.slotTypes, st.slotStructs, baseSlot, at);
                     Emit4(ir, irToIl, fk == SType.R4 ? Op.stfld_vt_r4 : Op.stfld_vt_i4, baseSlot, boff, v, at);
                     if (tag == -1) Emit4(ir, irToIl, Op.stfld_sc_vt, st.addrFldObjBySlot[src], st.addrFldOffBySlot[src], baseSlot, at);
                     if (tag == -3) Emit4(ir, irToIl, Op.stelem, st.addrFldObjBySlot[src], st.addrFldTokBySlot[src], baseSlot, at);

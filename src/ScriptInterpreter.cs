@@ -149,6 +149,9 @@ namespace IlInterpreter.Interpreter
                     // current value as an object.
                     int nb  = AllocSlot(ref frameSize, slotTypes, slotStructs, SType.O, null);
                     if (tag >= 0) {
+                        // The write-back overwrites the local's slot, so entries below the call
+                        // that still name it are copied first.
+                        ProtectStackAliases(ir, irToIl, evalStack, popStart, ref frameSize, slotTypes, slotStructs, tag, instrStart);
                         // A struct local is boxed and a scalar local is moved. Kind 0 records the
                         // local's own slot, and the token word is unused (0).
                         Emit3(ir, irToIl, slotTypes[tag] == SType.Vt ? Op.box_vt : Op.mov, nb, tag, instrStart);
@@ -1016,14 +1019,14 @@ namespace IlInterpreter.Interpreter
                     if (!FrameFits(bp, lm)) throw new ScriptRuntimeException("Script frame overflow");
                     if (lm.RefClearLen > 0) Array.Clear(_ref, bp, lm.RefClearLen);
                     var num = (byte*)_num;
-                    int k = 0;
+                    // An instance method's 'this' takes position 0 even without a default instance.
+                    int k = method.IsStatic ? 0 : 1;
                     // Auto-inject self for instance methods (slot 0 = 'this').
                     if (!method.IsStatic && _owner._instance != null)
                     {
                         _ref[bp + (lm.ArgSlot?[0] ?? 0)] = _owner._instance;
                         // With ArgSlot { 3, 5 } on an instance method, 'this' lands in slot 3 and
                         // a1 in slot 5; with no ArgSlot they go to slots 0 and 1.
-                        k = 1;
                     }
                     // If ArgSlot is missing or too short, the argument position itself is used as
                     // the slot.
@@ -1054,11 +1057,10 @@ namespace IlInterpreter.Interpreter
                     if (!FrameFits(bp, lm)) throw new ScriptRuntimeException("Script frame overflow");
                     if (lm.RefClearLen > 0) Array.Clear(_ref, bp, lm.RefClearLen);
                     var num = (byte*)_num;
-                    int k = 0;
+                    int k = method.IsStatic ? 0 : 1;
                     if (!method.IsStatic && _owner._instance != null)
                     {
                         _ref[bp + (lm.ArgSlot?[0] ?? 0)] = _owner._instance;
-                        k = 1;
                     }
                     WriteTypedArg<T1>(num, _ref, lm.SlotTypes, bp, (lm.ArgSlot != null && k < lm.ArgSlot.Length) ? lm.ArgSlot[k] : k, a1);
                     // Advances to the next argument position before mapping a2.
@@ -1089,11 +1091,10 @@ namespace IlInterpreter.Interpreter
                     if (!FrameFits(bp, lm)) throw new ScriptRuntimeException("Script frame overflow");
                     if (lm.RefClearLen > 0) Array.Clear(_ref, bp, lm.RefClearLen);
                     var num = (byte*)_num;
-                    int k = 0;
+                    int k = method.IsStatic ? 0 : 1;
                     if (!method.IsStatic && _owner._instance != null)
                     {
                         _ref[bp + (lm.ArgSlot?[0] ?? 0)] = _owner._instance;
-                        k = 1;
                     }
                     WriteTypedArg<T1>(num, _ref, lm.SlotTypes, bp, (lm.ArgSlot != null && k < lm.ArgSlot.Length) ? lm.ArgSlot[k] : k, a1);
                     k++;

@@ -75,6 +75,7 @@ public class InterpreterTests : IDisposable
     {
         Assert.Equal(Scripts.RefWriteBack(), _interp.Invoke("Scripts.RefWriteBack"));
         Assert.Equal(2 * 1000 + 150 + 40 + 3, _interp.Invoke("Scripts.RefWriteBack"));
+        Assert.Equal(Scripts.RefAlias(5), _interp.Invoke("Scripts.RefAlias", 5));
     }
 
     [Fact]
@@ -105,6 +106,7 @@ public class InterpreterTests : IDisposable
     public void AddressesArrayInitializersAndHostMembersGiveTheNativeResults()
     {
         Assert.Equal(L.LocalStruct(1.5f), _interp.Invoke("L.LocalStruct", 1.5f));
+        Assert.Equal(L.StoreAlias(3), _interp.Invoke("L.StoreAlias", 3f));
         foreach (int n in new[] { 0, 7 }) Assert.Equal(L.ArrayElem(n), _interp.Invoke("L.ArrayElem", n));
         Assert.Equal(L.DoubleElem(1.25), _interp.Invoke("L.DoubleElem", 1.25));
         Assert.Equal(L.FieldStruct(2.5f), _interp.Invoke("L.FieldStruct", 2.5f));

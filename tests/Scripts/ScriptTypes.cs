@@ -38,6 +38,7 @@ public static class T
 public static class L
 {
     public static float LocalStruct(float x) { var v = new Vector3(x, 0, 0); v.X += 1; v.Y -= 2; return v.X * 10 + v.Y; }
+    public static float StoreAlias(float x) { var p = new Vector3(x, 0, 0); float a = Vector3.Distance(p, new Vector3(p.X = 7, 0, 0)); return a * 10 + Vector3.Distance(p, p = default); }
     public static int ArrayElem(int n) { var a = new int[3]; for (int i = 0; i < n; i++) a[i % 3] += i; a[1]++; return a[0] + a[1] * 10 + a[2] * 100; }
     public static double DoubleElem(double d) { var a = new double[2]; a[1] += d; a[1] *= 3; return a[1]; }
     public static float FieldStruct(float d) { var b = new Holder(); b.V.Y += d; b.V.X = 3; return b.V.Y + b.V.X; }

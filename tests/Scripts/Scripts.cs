@@ -46,6 +46,7 @@ public static class Scripts
         int.TryParse("3", out int parsed);
         return local * 1000 + p.X * 10 + arr[1] + parsed;
     }
+    public static int RefAlias(int x) { int v = 3; int a = x + Interlocked.Increment(ref x); int r = v + (int.TryParse("9", out v) ? 1 : 0); return a * 1000 + r * 10 + v; }
 }
 
 public class Point
