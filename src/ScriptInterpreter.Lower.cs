@@ -227,7 +227,7 @@ namespace IlInterpreter.Interpreter
                             int target = ReadBranchTarget(il, ref ip, op == ILOpCode.Br_s);
                             if (st.sp > 0 && target > at)
                                 MergeTopIntoJoinSlot(ir, irToIl, S, st.sp, ref st.frameSize, slotTypes, slotStructs, mergeSlotForEnd, target, at);
-                            Recbranch(at, target, st.sp, ref st);
+                            RecordBranchDepth(at, target, st.sp, ref st);
                             Remember(stackAt, S, st.sp, at, target);
                             patch.Add((ir.Count + 1, target));
                             Emit2(ir, irToIl, Op.br, -1, at);
@@ -251,7 +251,7 @@ namespace IlInterpreter.Interpreter
                             if (st.sp > 0 && target > at)
                                 MergeTopIntoJoinSlot(ir, irToIl, S, st.sp, ref st.frameSize, slotTypes, slotStructs, mergeSlotForEnd, target, at);
                             Op bop = t == SType.O ? (onTrue ? Op.brtrue_o : Op.brfalse_o) : (onTrue ? Op.brtrue : Op.brfalse);
-                            Recbranch(at, target, st.sp, ref st);
+                            RecordBranchDepth(at, target, st.sp, ref st);
                             Remember(stackAt, S, st.sp, at, target);
                             patch.Add((ir.Count + 2, target));
                             Emit3(ir, irToIl, bop, s, -1, at);
@@ -294,7 +294,7 @@ namespace IlInterpreter.Interpreter
                             for (int k = 0; k < n; k++)
                             {
                                 int target = end + BitConverter.ToInt32(il, ip + 4 + k * 4);
-                                Recbranch(at, target, st.sp, ref st);
+                                RecordBranchDepth(at, target, st.sp, ref st);
                                 Remember(stackAt, S, st.sp, at, target);
                                 patch.Add((ir.Count, target));
                                 ir.Add(0); irToIl.Add(at);

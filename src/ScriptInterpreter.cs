@@ -133,7 +133,7 @@ namespace IlInterpreter.Interpreter
                 int popStart = sp - n - (hostEntry.Binding.HasThis ? 1 : 0);
                 // Only the first eight byref arguments are recorded for write-back. Later ones are
                 // still rebound to a fresh slot but get no write-back entry.
-                Span<int> byrefArg = stackalloc int[8], byrefIsFld = stackalloc int[8],
+                Span<int> byrefArg = stackalloc int[8], byrefKind = stackalloc int[8],
                           byrefObj = stackalloc int[8], byrefTok = stackalloc int[8];
                 int byrefCount = 0;
                 // Pre-pass for byref params: each byref argument is rebound to a fresh object slot
@@ -155,7 +155,7 @@ namespace IlInterpreter.Interpreter
                         // A struct local is boxed and a scalar local is moved. Kind 0 records the
                         // local's own slot, and the token word is unused (0).
                         Emit3(ir, irToIl, slotTypes[tag] == SType.Vt ? Op.box_vt : Op.mov, nb, tag, instrStart);
-                        if (byrefCount < 8) { byrefArg[byrefCount] = q; byrefIsFld[byrefCount] = 0; byrefObj[byrefCount] = tag; byrefTok[byrefCount] = 0; byrefCount++; }
+                        if (byrefCount < 8) { byrefArg[byrefCount] = q; byrefKind[byrefCount] = 0; byrefObj[byrefCount] = tag; byrefTok[byrefCount] = 0; byrefCount++; }
                     } else if (tag == -1) {
                         int obj = addrFldObjBySlot[ai];
                         int tok = addrFldTokBySlot[ai];
@@ -182,13 +182,13 @@ namespace IlInterpreter.Interpreter
                             Op bp = fst == SType.I4 ? Op.ldflda_unknown_i4 : fst == SType.R4 ? Op.ldflda_unknown_r4 : Op.ldflda_unknown_r8;
                             Emit4(ir, irToIl, bp, nb, obj, tok, instrStart);
                         }
-                        if (byrefCount < 8) { byrefArg[byrefCount] = q; byrefIsFld[byrefCount] = 1; byrefObj[byrefCount] = obj; byrefTok[byrefCount] = tok; byrefCount++; }
+                        if (byrefCount < 8) { byrefArg[byrefCount] = q; byrefKind[byrefCount] = 1; byrefObj[byrefCount] = obj; byrefTok[byrefCount] = tok; byrefCount++; }
                     } else if (tag == -3) {
                         int arrSlot = addrFldObjBySlot[ai];
                         int idxSlot = addrFldTokBySlot[ai];
                         // Array element read for the byref argument.
                         Emit4(ir, irToIl, Op.ldelem_o, nb, arrSlot, idxSlot, instrStart);
-                        if (byrefCount < 8) { byrefArg[byrefCount] = q; byrefIsFld[byrefCount] = 2; byrefObj[byrefCount] = arrSlot; byrefTok[byrefCount] = idxSlot; byrefCount++; }
+                        if (byrefCount < 8) { byrefArg[byrefCount] = q; byrefKind[byrefCount] = 2; byrefObj[byrefCount] = arrSlot; byrefTok[byrefCount] = idxSlot; byrefCount++; }
                     } else Emit3(ir, irToIl, slotTypes[ai] == SType.Vt ? Op.box_vt : Op.mov, nb, ai, instrStart);
                     // Rebinding the stack entry makes both the boxing pass and the argument list
                     // below use the new object slot.
@@ -215,7 +215,7 @@ namespace IlInterpreter.Interpreter
                 ir.Add((uint)byrefCount);     irToIl.Add(instrStart);
                 for (int q = 0; q < byrefCount; q++) {
                     ir.Add((uint)byrefArg[q]);  irToIl.Add(instrStart);
-                    ir.Add((uint)byrefIsFld[q]); irToIl.Add(instrStart);
+                    ir.Add((uint)byrefKind[q]); irToIl.Add(instrStart);
                     ir.Add((uint)byrefObj[q]);  irToIl.Add(instrStart);
                     ir.Add((uint)byrefTok[q]);  irToIl.Add(instrStart);
                 }
@@ -296,18 +296,14 @@ namespace IlInterpreter.Interpreter
                         srcSlots[a] = evalStack[argBase + a].Item2 == SType.Vt
                             ? evalItem + (fields[f].Offset / 4) : evalItem;
                     }
-                    string opName0 = (hostEntry.Binding.Method as MethodBase)?.Name ?? "";
+                    string opName = (hostEntry.Binding.Method as MethodBase)?.Name ?? "";
                     Op fieldOp;
                     // Any name other than the four binary operators falls through to negation,
                     // which is why CanInlineOp must accept the op first.
-                    if (opName0 == "op_Addition"
-                        ) fieldOp = fields[f].Kind == SType.R4 ? Op.add_r4 : Op.add_i4;
-                    else if (opName0 == "op_Subtraction"
-                        ) fieldOp = fields[f].Kind == SType.R4 ? Op.sub_r4 : Op.sub_i4;
-                    else if (opName0 == "op_Multiply"
-                        ) fieldOp = fields[f].Kind == SType.R4 ? Op.mul_r4 : Op.mul_i4;
-                    else if (opName0 == "op_Division"
-                        ) fieldOp = fields[f].Kind == SType.R4 ? Op.div_r4 : Op.div_i4;
+                    if (opName == "op_Addition") fieldOp = fields[f].Kind == SType.R4 ? Op.add_r4 : Op.add_i4;
+                    else if (opName == "op_Subtraction") fieldOp = fields[f].Kind == SType.R4 ? Op.sub_r4 : Op.sub_i4;
+                    else if (opName == "op_Multiply") fieldOp = fields[f].Kind == SType.R4 ? Op.mul_r4 : Op.mul_i4;
+                    else if (opName == "op_Division") fieldOp = fields[f].Kind == SType.R4 ? Op.div_r4 : Op.div_i4;
                     else fieldOp = fields[f].Kind == SType.R4 ? Op.neg_r4 : Op.neg_i4;
                     // A unary op writes three words (op, dst, src) and a binary op writes four.
                     if (argc == 1) {
@@ -726,7 +722,7 @@ namespace IlInterpreter.Interpreter
 
             // ---- Address-of-local helpers ----
 
-            internal static void Recbranch(int src, int target, int depth, ref LowerState state)
+            internal static void RecordBranchDepth(int src, int target, int depth, ref LowerState state)
             {
                 // Only targets after the source are recorded; a target at or before the source is
                 // left unchanged.
