@@ -156,14 +156,13 @@ namespace IlInterpreter.Interpreter
                             PreStoreLocal(simStack, ref simSp, 3, m, localTypes, slotTypes, localFrameSlot, localStrs, localDeclared);
                             break;
                         case ILOpCode.Stloc_s: {
-                            var i = (int)il[ip++];
+                            var i = il[ip++];
                             PreStoreLocal(simStack, ref simSp, i, m, localTypes, slotTypes, localFrameSlot, localStrs, localDeclared);
                             break;
                         }
                         case ILOpCode.Stloc: {
-                            // Same little-endian ushort decoding as Ldloc, widened to int for
-                            // PreStoreLocal's index.
-                            var i = (int)(ushort)(il[ip] | (il[ip+1]<<8)); ip += 2;
+                            // Same little-endian ushort decoding as Ldloc.
+                            var i = (ushort)(il[ip] | (il[ip+1]<<8)); ip += 2;
                             PreStoreLocal(simStack, ref simSp, i, m, localTypes, slotTypes, localFrameSlot, localStrs, localDeclared);
                             break;
                         }

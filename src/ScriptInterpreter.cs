@@ -52,7 +52,7 @@ namespace IlInterpreter.Interpreter
                 List<SType> slotTypes, List<HostBinding.StructLayout> slotStructs,
                 int[] addrTagBySlot, int[] addrFldObjBySlot, int[] addrFldTokBySlot, int[] addrByteOffBySlot,
                 ParsedAssembly asm, List<int> tokens, HostEntry hostEntry, int tokIdx,
-                System.Reflection.ParameterInfo[] ps, int instrStart, Op op = Op.call_host_byref)
+                ParameterInfo[] ps, int instrStart, Op op = Op.call_host_byref)
             {
                 // Only I4 and R4 results get a typed slot; any other return type stays O. For
                 // example, a bool return maps to I4, while a double or long return stays O.
@@ -61,7 +61,7 @@ namespace IlInterpreter.Interpreter
                 SType retType = SType.O;
                 if (!retVoid) {
                     var meth = hostEntry.ResolvedMethod ?? hostEntry.Binding.Method;
-                    if (meth is System.Reflection.MethodInfo mi) {
+                    if (meth is MethodInfo mi) {
                         Type rt = mi.ReturnType;
                         if (rt == typeof(float)) retType = SType.R4;
                         else if (rt == typeof(int) || rt == typeof(bool) || rt == typeof(byte)
@@ -207,8 +207,8 @@ namespace IlInterpreter.Interpreter
                 // Each IR word gets a matching irToIl entry, so the two lists stay the same
                 // length.
                 ir.Add((uint)op); irToIl.Add(instrStart);
-                ir.Add((uint)(retVoid ? -1 : result));    irToIl.Add(instrStart);
-                ir.Add((uint)(hostEntry.Binding.HasThis ? receiver : -1));  irToIl.Add(instrStart);
+                ir.Add((uint)result);    irToIl.Add(instrStart);
+                ir.Add((uint)receiver);  irToIl.Add(instrStart);
                 ir.Add((uint)tokIdx);         irToIl.Add(instrStart);
                 ir.Add((uint)n);              irToIl.Add(instrStart);
                 for (int q = 0; q < n; q++) { ir.Add((uint)evalStack[argBase + q].Item1); irToIl.Add(instrStart); }
@@ -546,7 +546,7 @@ namespace IlInterpreter.Interpreter
             /// in place. Every per-slot array here is indexed by frame slot number, so each must be
             /// longer than any slot AllocSlot can hand out.
             /// </summary>
-            [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+            [StructLayout(LayoutKind.Auto)]
             public struct LowerState
             {
                 /// <summary>
@@ -773,7 +773,7 @@ namespace IlInterpreter.Interpreter
         } // end IrLowerer
 
         /// <summary>Type-specialized VM for lowered bytecode.</summary>
-        [System.Runtime.CompilerServices.SkipLocalsInit]
+        [SkipLocalsInit]
         private sealed unsafe partial class Vm : IDisposable
         {
             /// <summary>
@@ -1118,7 +1118,7 @@ namespace IlInterpreter.Interpreter
                 // field as is.
                 return cr.Type switch
                 {
-                    SType.I4 => (object)cr.I4,
+                    SType.I4 => cr.I4,
                     SType.R4 => cr.R4,
                     SType.I8 => cr.I8,
                     SType.R8 => cr.R8,
